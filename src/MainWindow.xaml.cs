@@ -12,6 +12,7 @@ using System.Collections;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Update
 {
@@ -31,6 +32,7 @@ namespace Update
             downloadbw.WorkerSupportsCancellation = true;//是否支持取消
             downloadbw.DoWork += new DoWorkEventHandler(Download);//下载执行事件
             downloadbw.ProgressChanged += new ProgressChangedEventHandler(ProgressChanged);//进度条执行事件
+            downloadbw.RunWorkerCompleted += (s, ev) => { if (ev.Error != null) UpdateState.Text = ev.Error.Message; };//读取更新列表出错时显示原因
             downloadbw.RunWorkerAsync();//启动后台线程
         }
 
@@ -56,7 +58,7 @@ namespace Update
         {
 
         }
-        private void ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private async void ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             string url = "http://updates.example/Brivitor FM/update/";
             for (int i = 0; i < list.Count; i++)
@@ -68,21 +70,21 @@ namespace Update
                 myrequest.Headers.Set("Pragma", "no-cache");
                 myrequest.Timeout = 30000;
                 myrequest.Referer = url + list[i].ToString();
-                HttpWebResponse myresponse = (HttpWebResponse)myrequest.GetResponse();
+                HttpWebResponse myresponse = (HttpWebResponse)await Task.Run(() => myrequest.GetResponse());//网络读取不占用界面线程
                 long totalBytes = myresponse.ContentLength;//文件总大小
-                UpdateProgess.Maximum = (int)totalBytes;
+                UpdateProgess.Maximum = totalBytes;
+                UpdateProgess.IsIndeterminate = totalBytes < 0;//服务器未给出文件大小
                 Stream st = myresponse.GetResponseStream();
                 Stream so = new FileStream(Environment.CurrentDirectory + "\\" + list[i].ToString(), FileMode.Create);
                 long totalDownloadedByte = 0;
                 byte[] by = new byte[1024];
-                int osize = st.Read(by, 0, (int)by.Length);
+                int osize = await Task.Run(() => st.Read(by, 0, (int)by.Length));
                 while (osize > 0)
                 {
                     totalDownloadedByte = osize + totalDownloadedByte;
-                    System.Windows.Forms.Application.DoEvents();
                     so.Write(by, 0, osize);
-                    UpdateProgess.Value = (int)totalDownloadedByte;
-                    osize = st.Read(by, 0, (int)by.Length);
+                    UpdateProgess.Value = totalDownloadedByte;
+                    osize = await Task.Run(() => st.Read(by, 0, (int)by.Length));
                 }
                 UpdateProgess.Value = 0;
                 so.Close();
@@ -101,7 +103,7 @@ namespace Update
             ReadXmlfile.XmlResolver = null;
             while (ReadXmlfile.Read())
             {
-                if (ReadXmlfile.Name == "UpdateFile")
+                if (ReadXmlfile.NodeType == XmlNodeType.Element && ReadXmlfile.Name == "UpdateFile")
                 {
                     list.Add(ReadXmlfile.GetAttribute("FileName"));
                 }

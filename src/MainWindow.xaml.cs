@@ -30,8 +30,8 @@ namespace Update
             System.ComponentModel.BackgroundWorker downloadbw = new System.ComponentModel.BackgroundWorker();//定义后台线程
             downloadbw.WorkerReportsProgress = true;//设置进度条触发
             downloadbw.WorkerSupportsCancellation = true;//是否支持取消
-            downloadbw.DoWork += new DoWorkEventHandler(Download);//下载执行事件
-            downloadbw.ProgressChanged += new ProgressChangedEventHandler(ProgressChanged);//进度条执行事件
+            downloadbw.DoWork += new DoWorkEventHandler(ReadUpdateList);//读取更新列表
+            downloadbw.ProgressChanged += new ProgressChangedEventHandler(DownloadFiles);//逐个下载文件
             downloadbw.RunWorkerCompleted += (s, ev) => { if (ev.Error != null) UpdateState.Text = ev.Error.Message; };//读取更新列表出错时显示原因
             downloadbw.RunWorkerAsync();//启动后台线程
         }
@@ -58,7 +58,7 @@ namespace Update
         {
 
         }
-        private async void ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private async void DownloadFiles(object sender, ProgressChangedEventArgs e)
         {
             string url = "http://updates.example/Brivitor FM/update/";
             for (int i = 0; i < list.Count; i++)
@@ -94,7 +94,7 @@ namespace Update
             System.Diagnostics.Process.Start(System.Windows.Forms.Application.StartupPath + "\\Brivitor FM.exe");
             base.Close();
         }
-        private void Download(object sender,DoWorkEventArgs e)
+        private void ReadUpdateList(object sender,DoWorkEventArgs e)
         {
             BackgroundWorker bwSender = sender as BackgroundWorker;
             string path = Environment.CurrentDirectory + "\\cookies\\AutoUpdater.xml";

@@ -27,7 +27,7 @@ namespace Update
         {
             InitializeComponent();
 
-            System.ComponentModel.BackgroundWorker downloadbw = new System.ComponentModel.BackgroundWorker();//定义后台线程
+            BackgroundWorker downloadbw = new BackgroundWorker();//定义后台线程
             downloadbw.WorkerReportsProgress = true;//设置进度条触发
             downloadbw.WorkerSupportsCancellation = true;//是否支持取消
             downloadbw.DoWork += new DoWorkEventHandler(ReadUpdateList);//读取更新列表
@@ -78,13 +78,13 @@ namespace Update
                 Stream so = new FileStream(Environment.CurrentDirectory + "\\" + list[i].ToString(), FileMode.Create);
                 long totalDownloadedByte = 0;
                 byte[] by = new byte[1024];
-                int osize = await Task.Run(() => st.Read(by, 0, (int)by.Length));
+                int osize = await Task.Run(() => st.Read(by, 0, by.Length));
                 while (osize > 0)
                 {
                     totalDownloadedByte = osize + totalDownloadedByte;
                     so.Write(by, 0, osize);
                     UpdateProgess.Value = totalDownloadedByte;
-                    osize = await Task.Run(() => st.Read(by, 0, (int)by.Length));
+                    osize = await Task.Run(() => st.Read(by, 0, by.Length));
                 }
                 UpdateProgess.Value = 0;
                 so.Close();
